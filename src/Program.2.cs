@@ -1,10 +1,9 @@
 using BlibliData;
 
 using ChatManagerShared;
-using ChatManagerShared.ChatM;
+using static ChatManagerShared.ChatM;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PriorityQueues;
 using RabbitMQ.Client;
 using Serilog;
 using System.Net.NetworkInformation;

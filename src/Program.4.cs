@@ -12,7 +12,6 @@ using static ChatManagerShared.ChatM;
 using System.Reactive.Linq;
 using Newtonsoft.Json;
 using Websocket.Client;
-using Websocket.Client.Models;
 using SixLabors.ImageSharp;
 using static ChatManagerShared.EmailHelper;
 using static GalbeNex.Models.ChatBlibli;
@@ -257,7 +256,7 @@ namespace GalbeNex
                 step = 8;
                 client.MessageReceived.Subscribe(msg =>
                 {
-                    PesanMasuk(msg, Program.Account);
+                    PesanMasuk(Program.Account, msg);
                 });
 
                 #endregion
