@@ -11,7 +11,7 @@ mkdir -p "$run"
 
 need=""
 for pkg in rabbitmq-server amqp-tools python3-aiosmtpd openssl ca-certificates curl; do
-  dpkg -s "$pkg" >/dev/null 2>&1 || need="$need $pkg"
+  dpkg-query -W -f='${Status}' "$pkg" 2>/dev/null | grep -q "install ok installed" || need="$need $pkg"
 done
 if [ -n "$need" ]; then
   apt-get update -qq
