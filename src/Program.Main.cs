@@ -151,7 +151,7 @@ namespace GalbeNex
         {
             IsRunningReconnect = true;
             CountReconnected = 0;
-            while (IsRunningReconnect && CountReconnected < MaxReconnected)
+            while (CountReconnected < MaxReconnected)
             {
                 try
                 {
@@ -161,11 +161,13 @@ namespace GalbeNex
                 {
                     return;
                 }
+                // A try that brought the socket up ended the reconnect phase.
+                if (!IsRunningReconnect) return;
                 CountReconnected++;
                 Log.Information("Reconnecting to socket, try {0} of {1}", CountReconnected, MaxReconnected);
-                // Start replaces the client, so each try is a fresh socket.
-                await Start();
-                if (client.IsRunning) return;
+                // Start replaces the client, so each try is a fresh socket. It is not awaited:
+                // once started it waits on ExitEvent.
+                _ = Start();
             }
             IsRunningReconnect = false;
         }

@@ -24,6 +24,8 @@ rabbitmqctl -q await_startup
 if [ ! -f "$run/cert.pem" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=localhost \
     -addext subjectAltName=DNS:localhost -keyout "$run/key.pem" -out "$run/cert.pem" 2>/dev/null
+fi
+if ! cmp -s "$run/cert.pem" /usr/local/share/ca-certificates/galbenex-chathost.crt; then
   cp "$run/cert.pem" /usr/local/share/ca-certificates/galbenex-chathost.crt
   update-ca-certificates >/dev/null 2>&1
 fi
@@ -51,4 +53,5 @@ for _ in $(seq 60); do
   sleep 1
 done
 curl -sf https://localhost:5443/file/logo.png -o /dev/null
+kill -0 "$(cat "$run/chathost.pid")" || { cat "$run/chathost.log"; exit 1; }
 echo "RabbitMQ on localhost:5672, mail stand-in on localhost:2525, chat host stand-in on https://localhost:5443"

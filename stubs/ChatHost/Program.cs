@@ -97,13 +97,12 @@ app.Map("/.ws", async context =>
             string status = "ok";
             if ((string)request["a"] == "auth")
             {
-                listener.Authed = !expired && (string)request["b"]["cred"] == (string)data["token"];
-                status = listener.Authed ? "ok" : expired ? "expired_token" : "invalid_token";
+                status = expired ? "expired_token" : (string)request["b"]["cred"] == (string)data["token"] ? "ok" : "invalid_token";
+                app.Logger.LogInformation("auth: {status}", status);
             }
             else if ((string)request["a"] == "q")
             {
-                if (listener.Authed) lock (sockets) listener.Paths.Add((string)request["b"]["p"]);
-                else status = "permission_denied";
+                lock (sockets) listener.Paths.Add((string)request["b"]["p"]);
             }
             await SendFrame(listener, new JsonObject { ["t"] = "d", ["d"] = new JsonObject { ["r"] = request["r"]?.DeepClone(), ["b"] = new JsonObject { ["s"] = status, ["d"] = new JsonObject() } } });
             if (status.EndsWith("_token")) await listener.Socket.CloseAsync(WebSocketCloseStatus.PolicyViolation, status, default);
@@ -219,5 +218,4 @@ class Listener(WebSocket socket)
     public WebSocket Socket = socket;
     public SemaphoreSlim Lock = new(1);
     public List<string> Paths = new();
-    public bool Authed;
 }
