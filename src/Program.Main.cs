@@ -130,7 +130,7 @@ namespace GalbeNex
             objUserBlibli = user;
             Log.Information("Logged in as {0}, user id {1}", user.name, id_user);
             // A new socket has no listens yet.
-            ListenedRooms.Clear();
+            lock (ListenedRooms) ListenedRooms.Clear();
             SendRequest(client, "q", new { p = $"sellerChat/customerChatSessions/{id_user}/sessions", h = "" });
         }
 
@@ -139,7 +139,10 @@ namespace GalbeNex
         /// </summary>
         public static async Task BlibliChatRooms(string storeCode)
         {
-            if (ListenedRooms.Add(storeCode))
+            bool added;
+            // Frames are handled concurrently.
+            lock (ListenedRooms) added = ListenedRooms.Add(storeCode);
+            if (added)
                 SendRequest(client, "q", new { p = $"sellerChat/chatRooms/{id_user}_{storeCode}", h = "" });
         }
 

@@ -20,7 +20,6 @@ namespace BlibliData
     /// </summary>
     public class BlibliOutbox
     {
-        public Account Account;
         public int IntervalMin, IntervalMax;
         public Func<string, string, long, string, Task> sendMessageText;
         public Func<string, string, string, long, long, long, string, string, Task> sendMessageImg;
@@ -28,7 +27,6 @@ namespace BlibliData
 
         public BlibliOutbox(Account account, int intervalMin, int intervalMax)
         {
-            Account = account;
             IntervalMin = intervalMin;
             IntervalMax = intervalMax;
         }
