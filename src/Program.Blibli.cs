@@ -47,6 +47,13 @@ namespace GalbeNex
 
         public static Task<InvoiceInfo> GetInvoiceInfo(string orderId) => BlibliGet<InvoiceInfo>($"order/{Uri.EscapeDataString(orderId)}");
 
+        // A send to the store's room; an entry with no createdDate of its own is dated now.
+        static Task PostToRoom(string to, SendMessageRequest request)
+        {
+            if (request.createdDate == 0) request.createdDate = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            return BlibliApi<object>(HttpMethod.Post, $"message/{Uri.EscapeDataString(to)}", request);
+        }
+
         /// <summary>
         /// Sends a text to the store's room, as a reply to IdAlias when given. The entry's
         /// createdDate is msgId, or else the IdPesan of the pending record for this text, so that
@@ -57,13 +64,7 @@ namespace GalbeNex
             long id = msgId != 0 ? msgId : ListPsnRbt.FirstOrDefault(x => x.IdTo == to && x.Pesan == text)?.IdPesan ?? 0;
             try
             {
-                await BlibliApi<object>(HttpMethod.Post, $"message/{Uri.EscapeDataString(to)}", new SendMessageRequest
-                {
-                    type = "TEXT",
-                    text = text,
-                    reply = IdAlias,
-                    createdDate = id != 0 ? id : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
-                });
+                await PostToRoom(to, new SendMessageRequest { type = "TEXT", text = text, reply = IdAlias, createdDate = id });
             }
             catch (Exception e)
             {
@@ -84,13 +85,13 @@ namespace GalbeNex
             try
             {
                 byte[] image = await Http.GetByteArrayAsync(url);
-                await BlibliApi<object>(HttpMethod.Post, $"message/{Uri.EscapeDataString(to)}", new SendMessageRequest
+                await PostToRoom(to, new SendMessageRequest
                 {
                     type = "IMAGE",
                     image = Convert.ToBase64String(image),
                     fileName = Path.GetFileName(new Uri(url).LocalPath),
                     reply = IdAlias,
-                    createdDate = msgId != 0 ? msgId : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
+                    createdDate = msgId
                 });
             }
             catch (Exception e)

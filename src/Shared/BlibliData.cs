@@ -46,15 +46,17 @@ namespace BlibliData
                 foreach (var message in messages.Where(m => !string.IsNullOrEmpty(m)))
                 {
                     await sendMessageText(message, contact.Id, dataId, null);
-                    await Task.Delay(TimeSpan.FromSeconds(Random.Shared.Next(IntervalMin, IntervalMax + 1)));
+                    await Pause();
                 }
                 foreach (var file in files)
                 {
                     await sendMessageImg(file.Filename, contact.Id, contact.Name, dataId, resultId, processBy, null, null);
-                    await Task.Delay(TimeSpan.FromSeconds(Random.Shared.Next(IntervalMin, IntervalMax + 1)));
+                    await Pause();
                 }
             }
         }
+
+        private Task Pause() => Task.Delay(TimeSpan.FromSeconds(Random.Shared.Next(IntervalMin, IntervalMax + 1)));
     }
 
     /// <summary>
