@@ -830,15 +830,17 @@ namespace GalbeNex
                                                                 await RabbitAccount(msgContent, dt.account, JsonConvert.SerializeObject(produk_), tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, $"{external_id}_{external_merchant}", false); ;
 
                                                                 // A product message that also has text is sent again
-                                                                // as a TEXT message. products is cleared and the
-                                                                // type is changed on the shared msgContent, so later
-                                                                // loop passes see type TEXT and no products.
+                                                                // as a TEXT message, once. The text is then cleared
+                                                                // and the type set back on the shared msgContent, so
+                                                                // later cards still go out as products.
                                                                 string fax = msgContent.d?.text?.body;
                                                                 if (!string.IsNullOrEmpty(fax))
                                                                 {
                                                                     msgContent.d.products = null;
                                                                     msgContent.d.type = "TEXT";
                                                                     await RabbitAccount(msgContent, dt.account, "", tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, "", false);
+                                                                    msgContent.d.text = null;
+                                                                    msgContent.d.type = typeB;
                                                                 }
 
                                                                 // Removed only after both sends, so the text
@@ -856,6 +858,8 @@ namespace GalbeNex
                                                                     msgContent.d.products = null;
                                                                     msgContent.d.type = "TEXT";
                                                                     await RabbitAccount(msgContent, dt.account, "", "0", 0, false, "", false);
+                                                                    msgContent.d.text = null;
+                                                                    msgContent.d.type = typeB;
                                                                 }
                                                             }
                                                         }
@@ -1064,15 +1068,16 @@ namespace GalbeNex
                                                             {
                                                                 await RabbitAccount(msgContent, dt.account, JsonConvert.SerializeObject(produk_), tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, $"{external_id}_{external_merchant}", false); ;
 
-                                                                // Body text is sent as a follow-up TEXT message
-                                                                // after the card. Clearing products on the shared
-                                                                // object changes what later passes send.
+                                                                // Body text is sent once, as a follow-up TEXT message
+                                                                // after the card; later cards keep their type.
                                                                 string fax = msgContent.d?.text?.body;
                                                                 if (!string.IsNullOrEmpty(fax))
                                                                 {
                                                                     msgContent.d.products = null;
                                                                     msgContent.d.type = "TEXT";
                                                                     await RabbitAccount(msgContent, dt.account, "", tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, "", false);
+                                                                    msgContent.d.text = null;
+                                                                    msgContent.d.type = typeB;
                                                                 }
 
                                                                 ListPsnRbt.Remove(tdducs);
@@ -1089,6 +1094,8 @@ namespace GalbeNex
                                                                     msgContent.d.products = null;
                                                                     msgContent.d.type = "TEXT";
                                                                     await RabbitAccount(msgContent, dt.account, "", "0", 0, false, "", false);
+                                                                    msgContent.d.text = null;
+                                                                    msgContent.d.type = typeB;
                                                                 }
                                                             }
                                                         }

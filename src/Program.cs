@@ -271,11 +271,13 @@ namespace GalbeNex
                     AutomaticRecoveryEnabled = true
                 };
                 Step = 2;
-                // Each call opens a new connection and channel and stores them in the shared ChatM
-                // fields, replacing whatever was there before.
-                ChatM._connection = factory.CreateConnection();
+                // A new connection and channel are opened only when the shared ChatM ones are
+                // missing or closed, so repeated failures reuse them.
+                if (ChatM._connection == null || !ChatM._connection.IsOpen)
+                    ChatM._connection = factory.CreateConnection();
                 Step = 3;
-                ChatM._channel = ChatM._connection.CreateModel();
+                if (ChatM._channel == null || ChatM._channel.IsClosed)
+                    ChatM._channel = ChatM._connection.CreateModel();
                 Step = 4;
                 var argm = new Dictionary<string, Object> {
                     { "x-message-ttl", ChatM.RabbitExpired},

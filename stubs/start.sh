@@ -10,7 +10,7 @@ run="$PWD/run"
 mkdir -p "$run"
 
 need=""
-for pkg in rabbitmq-server amqp-tools python3-aiosmtpd openssl ca-certificates curl; do
+for pkg in rabbitmq-server amqp-tools python3-aiosmtpd openssl ca-certificates curl iproute2; do
   dpkg-query -W -f='${Status}' "$pkg" 2>/dev/null | grep -q "install ok installed" || need="$need $pkg"
 done
 if [ -n "$need" ]; then

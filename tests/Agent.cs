@@ -92,6 +92,17 @@ namespace GalbeNex.Tests
             throw new Xunit.Sdk.XunitException("No such record on the web queue; read: " + JsonConvert.SerializeObject(read.Select(m => new { m.Cmd, m.Source, m.Data?.BodyText })));
         }
 
+        /// <summary>
+        /// The agent's open connections to the broker, as this machine's sockets show them.
+        /// </summary>
+        public int BrokerConnections()
+        {
+            var ss = Process.Start(new ProcessStartInfo("ss", "-Htnp state established ( dport = :5672 )") { RedirectStandardOutput = true });
+            string output = ss.StandardOutput.ReadToEnd();
+            ss.WaitForExit();
+            return output.Split('\n').Count(line => line.Contains($"pid={process.Id},"));
+        }
+
         public RabbitMsg Expect(Func<RabbitMsg, bool> match, int seconds = 15) => Until(match, seconds)[^1];
 
         public void Dispose()

@@ -95,9 +95,10 @@ namespace GalbeNex.Tests
             agent.Write("""{"senderType":"CUSTOMER","type":"TEXT","text":{"body":"ya"},"reply":"Image||foto||1"}""");
             Assert.Equal("ya[-|<=IdAlias=>|-]foto", agent.Expect(m => m.Cmd == "Account").Data.BodyText);
 
-            agent.Write("""{"senderType":"CUSTOMER","type":"PRODUCT","text":{"body":"yang ini"},"products":{"0":"KAO-002||TOS-60001"}}""");
-            var product = agent.Until(m => m.Cmd == "Account" && m.Data.BodyText == "yang ini").Where(m => m.Cmd == "Account").ToList();
-            Assert.Equal(new[] { "KAO-002_TOS-60001", "yang ini" }, product.Select(m => m.Data.BodyText));
+            // Each card goes out as a product, and the text once.
+            agent.Write("""{"senderType":"CUSTOMER","type":"PRODUCT","text":{"body":"yang ini"},"products":{"0":"KAO-001||TOS-60001","1":"KAO-002||TOS-60001"}}""");
+            var product = agent.Until(m => m.Cmd == "Account" && m.Data.BodyText == "KAO-002_TOS-60001").Where(m => m.Cmd == "Account").ToList();
+            Assert.Equal(new[] { ("KAO-001_TOS-60001", 11), ("yang ini", 1), ("KAO-002_TOS-60001", 11) }, product.Select(m => (m.Data.BodyText, m.Detail.BodyType)));
         }
 
         [Fact]
@@ -177,10 +178,16 @@ namespace GalbeNex.Tests
         [Fact]
         public void SendToUnknownStore_PublishesFailed()
         {
+            int connections = agent.BrokerConnections();
             agent.Publish(Queued("Direct", 9201, "ke toko lain", to: "NOPE-1"));
             var failed = agent.Expect(m => m.Source == "Failed");
             Assert.Equal(("NOPE-1", "10001_NOPE-1", "ke toko lain", 9201L), (failed.ToId, failed.CvrId, failed.Detail.Body, failed.Data.Id));
             Assert.Contains("unknown store", failed.Detail.Subject);
+
+            // Another failure opens no further connection to the broker.
+            agent.Publish(Queued("Direct", 9202, "lagi ke toko lain", to: "NOPE-1"));
+            agent.Expect(m => m.Source == "Failed");
+            Assert.Equal(connections, agent.BrokerConnections());
         }
 
         [Fact]
