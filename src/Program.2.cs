@@ -119,7 +119,7 @@ namespace GalbeNex
                                         // Only the first session frame where this user is the
                                         // customer gets rewritten. Setting KontakIdPesanPertama to
                                         // a non-null marker stops later session frames from doing
-                                        // it again for the life of the process.
+                                        // it again until a repeated Start clears it.
                                         if (feedback?.d?.customerId == id_user && KontakIdPesanPertama == null)
                                         {
                                             KontakIdPesanPertama = "sudah ada";
@@ -134,6 +134,7 @@ namespace GalbeNex
                                 }
                                 catch (Exception ex1)
                                 {
+                                    Log.Error($"PesanMasuk Step {step} Message: {ex1.Message}");
                                 }
                             }
 
@@ -418,9 +419,7 @@ namespace GalbeNex
                                                                 var external_merchant = asw[1];
 
                                                                 var product_Information = await GetProductInfo(external_id, external_merchant);
-                                                                // When the lookup returns null, produk_ keeps its
-                                                                // previous value: the empty instance on the first
-                                                                // item, or the last product found. That is what gets
+                                                                // When the lookup returns null, an empty product is
                                                                 // sent for this ref.
                                                                 if (product_Information != null)
                                                                 {
@@ -435,6 +434,7 @@ namespace GalbeNex
                                                                         Notes = product_Information?.Data?.UniqueSellingPoint
                                                                     };
                                                                 }
+                                                                else produk_ = new Produk();
 
                                                                 string namePengirim = msgContent.d.sender;
                                                                 Log.Information($"From: {rcvr_id} | To: {namePengirim} | Product: {product_Information?.Data?.Name}");
@@ -525,8 +525,8 @@ namespace GalbeNex
                                                                     Detail.Add("total_harga", attributes.Data?.Payment.TotalAmount ?? "");
                                                                     // Strips every "-" from the shipping discount, so
                                                                     // "-5000" becomes "5000". A null ShippingDiscount
-                                                                    // throws here.
-                                                                    Detail.Add("diskon", attributes.Data?.Payment?.ShippingDiscount.Replace("-", ""));
+                                                                    // stays null.
+                                                                    Detail.Add("diskon", attributes.Data?.Payment?.ShippingDiscount?.Replace("-", ""));
                                                                     Detail.Add("pajak", attributes.Data?.Payment?.OriginalPlatformFee);
                                                                     Detail.Add("ongkir", attributes.Data?.Payment?.OriginalTotalShippingCostAmount);
                                                                     Detail.Add("jumlah_produk", totalQty);
@@ -599,6 +599,7 @@ namespace GalbeNex
                                                                         Notes = product_Information?.Data?.UniqueSellingPoint
                                                                     };
                                                                 }
+                                                                else produk_ = new Produk();
 
                                                                 var namePengirimProduct = msgContent.d.sender;
                                                                 Log.Information($"From: {rcvr_id} | To: {getAccountName()} | Product: {product_Information?.Data?.Name}");
@@ -671,8 +672,8 @@ namespace GalbeNex
                                                                     Detail.Add("id_pesanan", attributes.Data?.Id);
                                                                     Detail.Add("total_harga", attributes.Data?.Payment.TotalAmount ?? "");
                                                                     // Every "-" is removed from the discount. A null
-                                                                    // value throws.
-                                                                    Detail.Add("diskon", attributes.Data?.Payment?.ShippingDiscount.Replace("-", ""));
+                                                                    // value stays null.
+                                                                    Detail.Add("diskon", attributes.Data?.Payment?.ShippingDiscount?.Replace("-", ""));
                                                                     Detail.Add("pajak", attributes.Data?.Payment?.OriginalPlatformFee);
                                                                     Detail.Add("ongkir", attributes.Data?.Payment?.OriginalTotalShippingCostAmount);
                                                                     Detail.Add("jumlah_produk", totalQty);
@@ -815,6 +816,7 @@ namespace GalbeNex
                                                                     Notes = product_Information?.Data?.UniqueSellingPoint
                                                                 };
                                                             }
+                                                            else produk_ = new Produk();
 
                                                             Log.Information($"From: {getAccountName()} | To: {rcvr_id} | Product: {product_Information?.Data?.Name}");
 
@@ -926,8 +928,8 @@ namespace GalbeNex
                                                                 $"{(attributes.Data?.Items.Count > 1 ? $" & {(attributes.Data?.Items.Count - 1)} +" : null)}");
                                                                 Detail.Add("id_pesanan", attributes.Data?.Id);
                                                                 Detail.Add("total_harga", attributes.Data?.Payment.TotalAmount ?? "");
-                                                                // Every "-" is removed. A null discount throws.
-                                                                Detail.Add("diskon", attributes.Data?.Payment?.ShippingDiscount.Replace("-", ""));
+                                                                // Every "-" is removed. A null discount stays null.
+                                                                Detail.Add("diskon", attributes.Data?.Payment?.ShippingDiscount?.Replace("-", ""));
                                                                 Detail.Add("pajak", attributes.Data?.Payment?.OriginalPlatformFee);
                                                                 Detail.Add("ongkir", attributes.Data?.Payment?.OriginalTotalShippingCostAmount);
                                                                 Detail.Add("jumlah_produk", totalQty);
@@ -1058,6 +1060,7 @@ namespace GalbeNex
                                                                     Notes = product_Information?.Data?.UniqueSellingPoint
                                                                 };
                                                             }
+                                                            else produk_ = new Produk();
 
                                                             Log.Information($"From: {getAccountName()} | To: {rcvr_id} | Product: {product_Information?.Data?.Name}");
 
@@ -1174,8 +1177,8 @@ namespace GalbeNex
                                                                 $"{(attributes.Data?.Items.Count > 1 ? $" & {(attributes.Data?.Items.Count - 1)} +" : null)}");
                                                                 Detail.Add("id_pesanan", attributes.Data?.Id);
                                                                 Detail.Add("total_harga", attributes.Data?.Payment.TotalAmount ?? "");
-                                                                // Every "-" is removed. A null discount throws.
-                                                                Detail.Add("diskon", attributes.Data?.Payment?.ShippingDiscount.Replace("-", ""));
+                                                                // Every "-" is removed. A null discount stays null.
+                                                                Detail.Add("diskon", attributes.Data?.Payment?.ShippingDiscount?.Replace("-", ""));
                                                                 Detail.Add("pajak", attributes.Data?.Payment?.OriginalPlatformFee);
                                                                 Detail.Add("ongkir", attributes.Data?.Payment?.OriginalTotalShippingCostAmount);
                                                                 Detail.Add("jumlah_produk", totalQty);

@@ -30,6 +30,7 @@ namespace GalbeNex
                 // Tears down any earlier client first, so a repeated Start never leaves two
                 // sockets delivering messages. Errors from stopping or disposing are ignored
                 // because the old client is dropped either way.
+                bool restart = client != null;
                 if (client != null)
                 {
                     try
@@ -50,9 +51,10 @@ namespace GalbeNex
                 // The logger is rebuilt for this account on every Start, before anything else
                 // logs.
                 Log.Logger = ChatM.GetSerilogsAgent("Blibli", Account.Name);
-                if (client != null)
+                // A repeated Start begins the new socket with no first-message ids and no ping.
+                if (restart)
                 {
-                    client.Dispose();
+                    client?.Dispose();
                     AkunIdPesanPertama = null;
                     KontakIdPesanPertama = null;
                     StopSendingPing();

@@ -121,7 +121,6 @@ namespace GalbeNex
             {
                 var d = message.d;
                 string reply = d.reply?.Replace("||1", "").Replace("Image||", "").Replace("0||", "").Replace("||0", "");
-                string replyCard = d.reply?.Replace("||0", "").Replace("Image||", "").Replace("0||", "").Replace("||0", "");
                 string Alias(string idAlias, string rep) => d.reply != null ? $"{idAlias}[-|<=IdAlias=>|-]{rep}" : idAlias;
                 var Data = new Campaign
                 {
@@ -151,15 +150,15 @@ namespace GalbeNex
                 {
                     Detail.BodyType = d.type == "PRODUCT" ? 11 : 14;
                     Data.BodyHtml = pesanProduk;
-                    Data.BodyText = Alias(idProductCustom ?? "", replyCard);
+                    Data.BodyText = Alias(idProductCustom ?? "", reply);
                 }
                 else if (d.type == "STICKER")
                 {
-                    var sticker = new Dictionary<string, object> { { "Text", d.text.body }, { "Filename", $"{d.stickerPath}" } };
+                    var sticker = new Dictionary<string, object> { { "Text", d.text?.body }, { "Filename", $"{d.stickerPath}" } };
                     if (d.reply != null) sticker.Add("Reply", d.reply);
                     Detail.BodyType = 7;
                     Detail.Body = JsonConvert.SerializeObject(sticker);
-                    Data.BodyText = Alias(d.text.body ?? "", reply);
+                    Data.BodyText = Alias(d.text?.body ?? "", reply);
                 }
                 // The room segment is "<user id>_<store code>".
                 var ids = message.p.Split("/")[2].Split("_");

@@ -151,10 +151,10 @@ namespace GalbeNex
                             Data.BodyHtml = pesanProduk;
                             string idAlias = idProductCustom ?? "";
 
-                            // Product and order replies strip "||0" twice and never "||1", unlike
-                            // the text, image and sticker branches.
+                            // Product and order replies strip the same markers as the text, image
+                            // and sticker branches.
                             Data.BodyText = message?.d?.reply != null
-                            ? $"{idAlias}[-|<=IdAlias=>|-]{message.d.reply.Replace("||0", "").Replace("Image||", "").Replace("0||", "").Replace("||0", "")}"
+                            ? $"{idAlias}[-|<=IdAlias=>|-]{message.d.reply.Replace("||1", "").Replace("Image||", "").Replace("0||", "").Replace("||0", "")}"
                             : idAlias;
                         }
                         else if (type == "ORDER")
@@ -165,7 +165,7 @@ namespace GalbeNex
                             string idAlias = idProductCustom ?? "";
 
                             Data.BodyText = message?.d?.reply != null
-                            ? $"{idAlias}[-|<=IdAlias=>|-]{message.d.reply.Replace("||0", "").Replace("Image||", "").Replace("0||", "").Replace("||0", "")}"
+                            ? $"{idAlias}[-|<=IdAlias=>|-]{message.d.reply.Replace("||1", "").Replace("Image||", "").Replace("0||", "").Replace("||0", "")}"
                             : idAlias;
                         }
                         else if (type == "STICKER")
@@ -174,7 +174,7 @@ namespace GalbeNex
                             var StickerContact = new Dictionary<string, object>();
                             // Stickers carry their caption, the sticker path and the raw reply,
                             // including its markers, in one JSON body.
-                            StickerContact.Add("Text", message.d.text.body);
+                            StickerContact.Add("Text", message.d.text?.body);
                             StickerContact.Add("Filename", $"{message.d.stickerPath}");
                             if (message.d.reply != null)
                             {
@@ -182,7 +182,7 @@ namespace GalbeNex
                             }
                             Detail.BodyType = 7;
                             Detail.Body = JsonConvert.SerializeObject(StickerContact);
-                            string idAlias = message?.d?.text.body ?? "";
+                            string idAlias = message?.d?.text?.body ?? "";
                             Data.BodyText = message?.d?.reply != null
                             ? $"{idAlias}[-|<=IdAlias=>|-]{message.d.reply.Replace("||1", "").Replace("Image||", "").Replace("0||", "").Replace("||0", "")}"
                             : idAlias;
@@ -215,8 +215,7 @@ namespace GalbeNex
                     LstQueue.Cmd = "Account";
                     LstQueue.Source = "Success";
                     // A message with no p, or with fewer than three segments or no "_", throws
-                    // here; the inner catch logs it and the record is still published with the
-                    // fields set so far.
+                    // here; the inner catch logs it and nothing is published.
                     var p = message?.p;
                     // Only the third "/"-separated segment of p is used, split on "_" into two
                     // ids; with fromSeller the order is swapped, so for "a/b/X_Y" a buyer message
@@ -239,6 +238,7 @@ namespace GalbeNex
                 catch (Exception ex)
                 {
                     Log.Error($"RabbitAccount step {Step}: {ex.Message}", "Error");
+                    return;
                 }
                 // Step 99 marks the publish, so a logged step number shows whether building or
                 // publishing failed.
@@ -363,7 +363,8 @@ namespace GalbeNex
                     Log.Error($"RabbitAccountFailed step {Step}: {e.Message}", "Error");
                 }
                 Step = 99;
-                // As in RabbitAccount, the record is published even if building it failed partway.
+                // Unlike in RabbitAccount, the record is published even if building it failed
+                // partway.
                 rabbitMQAgent.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, JsonConvert.SerializeObject(LstQueue));
             }
             catch (Exception e)
