@@ -28,30 +28,22 @@ namespace GalbeNex
             var step = 0;
             try
             {
-                var Dt = new
-                {
-                    account = account
-                };
-
                 step = 1;
                 string m = message.Text;
 
-                long p;
                 // A frame that parses entirely as a long is not processed at all; only non-numeric
                 // text goes on to JSON parsing.
-                if (!long.TryParse(m, out p))
+                if (!long.TryParse(m, out _))
                 {
                     dynamic obj = null;
-                    Exception exm = null;
                     // A parse failure is swallowed here and leaves obj null, so malformed text
                     // falls through the null check below with no log entry.
                     try
                     {
                         obj = JsonConvert.DeserializeObject<dynamic>(m);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        exm = ex;
                         obj = null;
                     }
 
@@ -144,36 +136,27 @@ namespace GalbeNex
                             // rewrite above.
                             if (path.Contains("sellerChat/chatRooms" + "/" + id_user))
                             {
-                                var dt = new
-                                {
-                                    account = Dt.account
-                                };
-
                                 // Splits on "/" and takes the third segment. For
-                                // "sellerChat/chatRooms/123_ABC", Path[2] is "123_ABC", so
-                                // id_pesanan is "123" and rcvr_id is "ABC". A path with fewer than
+                                // "sellerChat/chatRooms/123_ABC", segments[2] is "123_ABC", so
+                                // rcvr_id is "ABC". A path with fewer than
                                 // three segments, or a segment with no underscore, throws here,
                                 // and the outer catch logs it with step 3.
-                                string[] Path = path.Split("/");
-                                string[] Psh = Path[2].Split("_");
-                                string id_pesanan = Psh[0];
-                                string rcvr_id = Psh[1];
+                                string[] segments = path.Split("/");
+                                string[] roomIds = segments[2].Split("_");
+                                string rcvr_id = roomIds[1];
 
                                 // Starts as an empty object, so a deserialize that returns null
                                 // would leave msgContent null, not the default instance.
                                 BlibliChatRoomsSessionbRecieve msgContent = new BlibliChatRoomsSessionbRecieve();
 
-                                dynamic pesanan = null;
-
-                                pesanan = obj.d.b;
-                                string qw = JsonConvert.SerializeObject(pesanan);
+                                string payload = JsonConvert.SerializeObject(obj.d.b);
 
                                 try
                                 {
                                     // The typed model is filled from the same d.b envelope the
                                     // dynamic checks used. Its d member holds the chat entry
                                     // itself.
-                                    msgContent = JsonConvert.DeserializeObject<BlibliChatRoomsSessionbRecieve>(qw);
+                                    msgContent = JsonConvert.DeserializeObject<BlibliChatRoomsSessionbRecieve>(payload);
                                     // While a first contact has been recorded but no account-side
                                     // first message id is set, each parsed entry gets a fresh
                                     // random chatId. That keeps chatId non-null, so the raw-frame
@@ -182,7 +165,7 @@ namespace GalbeNex
                                         if (KontakIdPesanPertama != null && AkunIdPesanPertama == null)
                                             msgContent.d.chatId = GenerateRandom();
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
                                     // A payload that does not fit the typed model ends the call
                                     // with nothing logged.
@@ -220,7 +203,7 @@ namespace GalbeNex
                                                 }
                                             }
                                         }
-                                        catch (Exception ex)
+                                        catch (Exception)
                                         {
                                             // A failure while reading the nested entry ends the
                                             // call silently, including when no entry has that key
@@ -238,7 +221,7 @@ namespace GalbeNex
                                         // it.
                                         SenderCom = msgContent.d.senderType;
                                     }
-                                    catch (Exception ex)
+                                    catch (Exception)
                                     {
                                         return;
                                     }
@@ -304,9 +287,7 @@ namespace GalbeNex
                                         msgContent.p = path;
                                         msgContent.d.type = typeB;
 
-                                        dynamic type = null;
-                                        type = typeB;
-                                        if (type == "TEXT")
+                                        if (typeB == "TEXT")
                                         {
                                             // A serialize and deserialize round trip turns
                                             // chat.text into the typed text model used by the TEXT
@@ -353,7 +334,7 @@ namespace GalbeNex
                                                     {
                                                         string pathImage = msgContent.d.image.imagePath;
                                                         Log.Information($"From: {rcvr_id} | To {getAccountName()} | Image Content: {pathImage}");
-                                                        await RabbitContact(msgContent, dt.account, "", "", false);
+                                                        await RabbitContact(msgContent, account, "", "", false);
                                                     }
                                                 }
                                             }
@@ -366,23 +347,21 @@ namespace GalbeNex
                                                     if (typeB == "TEXT")
                                                     {
                                                         step = 7;
-                                                        var nama = msgContent.d.sender;
                                                         // Reads text.body with no null check. A reply typed
                                                         // TEXT with no text throws, and the outer catch logs
                                                         // it with step 7.
                                                         var pesan = msgContent.d.text.body;
                                                         Log.Information($"From: {rcvr_id} | To: {getAccountName()} | Reply From Text With Text: {pesan}");
-                                                        await RabbitContact(msgContent, dt.account, "", "", false);
+                                                        await RabbitContact(msgContent, account, "", "", false);
                                                     }
                                                     else if (typeB == "IMAGE")
                                                     {
                                                         step = 8;
-                                                        var nama = msgContent.d.sender;
                                                         // The log writes the whole base64 field of the
                                                         // reply.
                                                         var pesan = msgContent.d.base64;
                                                         Log.Information($"From: {rcvr_id} | To: {getAccountName()} | Reply From Text With Image: {pesan}");
-                                                        await RabbitContact(msgContent, dt.account, "", "", false);
+                                                        await RabbitContact(msgContent, account, "", "", false);
                                                     }
                                                     else if (typeB == "PRODUCT")
                                                     {
@@ -413,10 +392,10 @@ namespace GalbeNex
                                                                 // Each ref is "<id>||<merchant>". For "P1||M9",
                                                                 // external_id is "P1", external_merchant is "M9",
                                                                 // and the forwarded key is "P1_M9". A ref with no
-                                                                // "||" throws when asw[1] is read.
-                                                                string[] asw = vo.Split("||");
-                                                                var external_id = asw[0];
-                                                                var external_merchant = asw[1];
+                                                                // "||" throws when refParts[1] is read.
+                                                                string[] refParts = vo.Split("||");
+                                                                var external_id = refParts[0];
+                                                                var external_merchant = refParts[1];
 
                                                                 var product_Information = await GetProductInfo(external_id, external_merchant);
                                                                 // When the lookup returns null, an empty product is
@@ -442,21 +421,19 @@ namespace GalbeNex
                                                                 // One contact message is sent per product ref. Each
                                                                 // uses the same msgContent and a key made from id
                                                                 // and merchant.
-                                                                await RabbitContact(msgContent, dt.account, JsonConvert.SerializeObject(produk_), $"{external_id}_{external_merchant}", false);
+                                                                await RabbitContact(msgContent, account, JsonConvert.SerializeObject(produk_), $"{external_id}_{external_merchant}", false);
                                                             }
                                                         }
                                                     }
                                                     else if (typeB == "STICKER")
                                                     {
                                                         step = 12;
-                                                        var nama = msgContent.d.sender;
                                                         var pesan = msgContent.d.stickerPath;
                                                         Log.Information($"From: {rcvr_id} | To: {getAccountName()} | StickerPath: {pesan}");
-                                                        await RabbitContact(msgContent, dt.account, "", "", false);
+                                                        await RabbitContact(msgContent, account, "", "", false);
                                                     }
                                                     else if (typeB == "ORDER")
                                                     {
-                                                        var sender = msgContent.d.sender;
                                                         // Only the first order slot is read, so at most one
                                                         // order is forwarded per message.
                                                         Dictionary<string, string> idOrder = new Dictionary<string, string>();
@@ -464,15 +441,13 @@ namespace GalbeNex
                                                         idOrder["0"] = msgContent?.d?.orders?.Nol?.orderId;
                                                         string[] value_idOrder = idOrder.Values.ToArray();
 
-                                                        Dictionary<string, object> Messaging = new Dictionary<string, object>();
                                                         foreach (var vo in value_idOrder)
                                                         {
                                                             // A missing order id ends the whole method with
                                                             // nothing sent.
                                                             if (string.IsNullOrEmpty(vo)) return;
 
-                                                            var invoice_Info = await GetInvoiceInfo(vo);
-                                                            var attributes = invoice_Info;
+                                                            var attributes = await GetInvoiceInfo(vo);
 
                                                             List<Dictionary<string, object>> ids = new List<Dictionary<string, object>>();
                                                             var totalQty = 0;
@@ -541,7 +516,7 @@ namespace GalbeNex
                                                                     Log.Information($"From: {rcvr_id} | To: {getAccountName()} | Order: {attributes?.Data?.Id}");
                                                                     // The order id is the message key. It is empty when
                                                                     // the invoice has no id.
-                                                                    await RabbitContact(msgContent, dt.account, JsonConvert.SerializeObject(Detail), attributes.Data?.Id ?? "", false);
+                                                                    await RabbitContact(msgContent, account, JsonConvert.SerializeObject(Detail), attributes.Data?.Id ?? "", false);
                                                                 }
                                                             }
                                                         }
@@ -557,10 +532,9 @@ namespace GalbeNex
                                                     if (typeB == "TEXT")
                                                     {
                                                         step = 10;
-                                                        var nama = msgContent.d.sender;
                                                         var pesan = msgContent.d.text.body;
                                                         Log.Information($"From: {rcvr_id} | To: {getAccountName()} | Text: {pesan}");
-                                                        await RabbitContact(msgContent, dt.account, "", "", false);
+                                                        await RabbitContact(msgContent, account, "", "", false);
                                                     }
                                                     else if (typeB == "PRODUCT")
                                                     {
@@ -581,9 +555,9 @@ namespace GalbeNex
                                                             foreach (var vo in value_idProduk)
                                                             {
                                                                 if (string.IsNullOrEmpty(vo)) return;
-                                                                string[] asw = vo.Split("||");
-                                                                var external_id = asw[0];
-                                                                var external_merchant = asw[1];
+                                                                string[] refParts = vo.Split("||");
+                                                                var external_id = refParts[0];
+                                                                var external_merchant = refParts[1];
 
                                                                 var product_Information = await GetProductInfo(external_id, external_merchant);
                                                                 if (product_Information != null)
@@ -601,13 +575,12 @@ namespace GalbeNex
                                                                 }
                                                                 else produk_ = new Produk();
 
-                                                                var namePengirimProduct = msgContent.d.sender;
                                                                 Log.Information($"From: {rcvr_id} | To: {getAccountName()} | Product: {product_Information?.Data?.Name}");
 
                                                                 // In the contact route no follow-up text is sent
                                                                 // with a product, so any body text that comes with
                                                                 // it is not forwarded separately.
-                                                                await RabbitContact(msgContent, dt.account, JsonConvert.SerializeObject(produk_), $"{external_id}_{external_merchant}", false);
+                                                                await RabbitContact(msgContent, account, JsonConvert.SerializeObject(produk_), $"{external_id}_{external_merchant}", false);
                                                             }
                                                         }
                                                     }
@@ -619,11 +592,10 @@ namespace GalbeNex
                                                         // This log writes the sender's name where the other
                                                         // branches write the account name.
                                                         Log.Information($"From: {rcvr_id} | To: {nama} | StickerPath: {pesan}");
-                                                        await RabbitContact(msgContent, dt.account, "", "", false);
+                                                        await RabbitContact(msgContent, account, "", "", false);
                                                     }
                                                     else if (typeB == "ORDER")
                                                     {
-                                                        var sender = msgContent.d.sender;
                                                         Dictionary<string, string> idOrder = new Dictionary<string, string>();
 
                                                         // Only the first order slot is used, the same as in
@@ -631,13 +603,11 @@ namespace GalbeNex
                                                         idOrder["0"] = msgContent?.d?.orders?.Nol?.orderId;
                                                         string[] value_idOrder = idOrder.Values.ToArray();
 
-                                                        Dictionary<string, object> Messaging = new Dictionary<string, object>();
                                                         foreach (var vo in value_idOrder)
                                                         {
                                                             if (string.IsNullOrEmpty(vo)) return;
 
-                                                            var invoice_Info = await GetInvoiceInfo(vo);
-                                                            var attributes = invoice_Info;
+                                                            var attributes = await GetInvoiceInfo(vo);
 
                                                             List<Dictionary<string, object>> ids = new List<Dictionary<string, object>>();
                                                             var totalQty = 0;
@@ -682,7 +652,7 @@ namespace GalbeNex
                                                                     Detail.Add("url_invoice", $"https://www.blibli.com/member/order/retail/{attributes.Data?.Id}");
 
                                                                     Log.Information($"From: {rcvr_id} | To: {getAccountName()} | Order: {attributes?.Data?.Id}");
-                                                                    await RabbitContact(msgContent, dt.account, JsonConvert.SerializeObject(Detail), attributes.Data?.Id ?? "", false);
+                                                                    await RabbitContact(msgContent, account, JsonConvert.SerializeObject(Detail), attributes.Data?.Id ?? "", false);
                                                                 }
                                                             }
                                                         }
@@ -720,17 +690,17 @@ namespace GalbeNex
                                             // the agent id, message id and dariCRM flag go with
                                             // the message and the record is removed, so it is used
                                             // only once.
-                                            ListRabbit tdducs = ListPsnRbt.FirstOrDefault(du => du.IdPesan == msgContent.d.createdDate);
-                                            if (tdducs != null)
+                                            ListRabbit pending = ListPsnRbt.FirstOrDefault(x => x.IdPesan == msgContent.d.createdDate);
+                                            if (pending != null)
                                             {
-                                                await RabbitAccount(msgContent, dt.account, "", tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, "", false);
-                                                ListPsnRbt.Remove(tdducs);
+                                                await RabbitAccount(msgContent, account, "", pending.IdAgent, pending.IdPesan, pending.dariCRM, "", false);
+                                                ListPsnRbt.Remove(pending);
                                             }
                                             else
                                             {
                                                 // Messages with no pending record are sent with
                                                 // agent "0", id 0 and dariCRM false.
-                                                await RabbitAccount(msgContent, dt.account, "", "0", 0, false, "", false);
+                                                await RabbitAccount(msgContent, account, "", "0", 0, false, "", false);
                                             }
                                         }
                                         else if (msgContent.d.reply != null)
@@ -740,40 +710,38 @@ namespace GalbeNex
                                                 if (typeB == "TEXT")
                                                 {
                                                     step = 15;
-                                                    var nama = msgContent.d.sender;
                                                     // text.body is read before any check. A reply typed
                                                     // TEXT with no text throws, and the outer catch logs
                                                     // it with step 15.
                                                     var pesan = msgContent.d.text.body;
                                                     Log.Information($"From: {getAccountName()} | To: {rcvr_id} | Reply From Text With Text: {pesan}");
 
-                                                    ListRabbit tdducs = ListPsnRbt.FirstOrDefault(du => du.IdPesan == msgContent.d.createdDate);
-                                                    if (tdducs != null)
+                                                    ListRabbit pending = ListPsnRbt.FirstOrDefault(x => x.IdPesan == msgContent.d.createdDate);
+                                                    if (pending != null)
                                                     {
-                                                        await RabbitAccount(msgContent, dt.account, "", tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, "", false);
-                                                        ListPsnRbt.Remove(tdducs);
+                                                        await RabbitAccount(msgContent, account, "", pending.IdAgent, pending.IdPesan, pending.dariCRM, "", false);
+                                                        ListPsnRbt.Remove(pending);
                                                     }
                                                     else
                                                     {
-                                                        await RabbitAccount(msgContent, dt.account, "", "0", 0, false, "", false);
+                                                        await RabbitAccount(msgContent, account, "", "0", 0, false, "", false);
                                                     }
                                                 }
                                                 else if (typeB == "IMAGE")
                                                 {
                                                     step = 16;
-                                                    var nama = msgContent.d.sender;
                                                     var pesan = msgContent.d.base64;
                                                     Log.Information($"From: {getAccountName()} | To: {rcvr_id} | Reply From Text With Image: {pesan}");
 
-                                                    ListRabbit tdducs = ListPsnRbt.FirstOrDefault(du => du.IdPesan == msgContent.d.createdDate);
-                                                    if (tdducs != null)
+                                                    ListRabbit pending = ListPsnRbt.FirstOrDefault(x => x.IdPesan == msgContent.d.createdDate);
+                                                    if (pending != null)
                                                     {
-                                                        await RabbitAccount(msgContent, dt.account, "", tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, "", false);
-                                                        ListPsnRbt.Remove(tdducs);
+                                                        await RabbitAccount(msgContent, account, "", pending.IdAgent, pending.IdPesan, pending.dariCRM, "", false);
+                                                        ListPsnRbt.Remove(pending);
                                                     }
                                                     else
                                                     {
-                                                        await RabbitAccount(msgContent, dt.account, "", "0", 0, false, "", false);
+                                                        await RabbitAccount(msgContent, account, "", "0", 0, false, "", false);
                                                     }
                                                 }
                                                 else if (typeB == "PRODUCT")
@@ -797,10 +765,9 @@ namespace GalbeNex
                                                             // An empty slot ends the method, so any follow-up
                                                             // text below for later slots is never sent.
                                                             if (string.IsNullOrEmpty(vo)) return;
-                                                            string[] asw = vo.Split("||");
-                                                            var external_id = asw[0];
-                                                            var external_merchant = asw[1];
-                                                            var namePengirimProduct = msgContent.d.sender;
+                                                            string[] refParts = vo.Split("||");
+                                                            var external_id = refParts[0];
+                                                            var external_merchant = refParts[1];
 
                                                             var product_Information = await GetProductInfo(external_id, external_merchant);
                                                             if (product_Information != null)
@@ -823,24 +790,24 @@ namespace GalbeNex
                                                             // The lookup runs on each loop pass. After the first
                                                             // match removes the record, later products in the
                                                             // same message find none and go out with agent "0".
-                                                            ListRabbit tdducs = ListPsnRbt.FirstOrDefault(du => du.IdPesan == msgContent.d.createdDate);
-                                                            if (tdducs != null)
+                                                            ListRabbit pending = ListPsnRbt.FirstOrDefault(x => x.IdPesan == msgContent.d.createdDate);
+                                                            if (pending != null)
                                                             {
                                                                 // The product card is sent first and any text that
                                                                 // came with it second, so the receiver gets the card
                                                                 // before the text.
-                                                                await RabbitAccount(msgContent, dt.account, JsonConvert.SerializeObject(produk_), tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, $"{external_id}_{external_merchant}", false); ;
+                                                                await RabbitAccount(msgContent, account, JsonConvert.SerializeObject(produk_), pending.IdAgent, pending.IdPesan, pending.dariCRM, $"{external_id}_{external_merchant}", false);
 
                                                                 // A product message that also has text is sent again
                                                                 // as a TEXT message, once. The text is then cleared
                                                                 // and the type set back on the shared msgContent, so
                                                                 // later cards still go out as products.
-                                                                string fax = msgContent.d?.text?.body;
-                                                                if (!string.IsNullOrEmpty(fax))
+                                                                string bodyText = msgContent.d?.text?.body;
+                                                                if (!string.IsNullOrEmpty(bodyText))
                                                                 {
                                                                     msgContent.d.products = null;
                                                                     msgContent.d.type = "TEXT";
-                                                                    await RabbitAccount(msgContent, dt.account, "", tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, "", false);
+                                                                    await RabbitAccount(msgContent, account, "", pending.IdAgent, pending.IdPesan, pending.dariCRM, "", false);
                                                                     msgContent.d.text = null;
                                                                     msgContent.d.type = typeB;
                                                                 }
@@ -848,18 +815,18 @@ namespace GalbeNex
                                                                 // Removed only after both sends, so the text
                                                                 // follow-up carries the same agent and message id as
                                                                 // the card.
-                                                                ListPsnRbt.Remove(tdducs);
+                                                                ListPsnRbt.Remove(pending);
                                                             }
                                                             else
                                                             {
-                                                                await RabbitAccount(msgContent, dt.account, JsonConvert.SerializeObject(produk_), "0", 0, false, $"{external_id}_{external_merchant}", false);
+                                                                await RabbitAccount(msgContent, account, JsonConvert.SerializeObject(produk_), "0", 0, false, $"{external_id}_{external_merchant}", false);
 
-                                                                string fax = msgContent.d?.text?.body;
-                                                                if (!string.IsNullOrEmpty(fax))
+                                                                string bodyText = msgContent.d?.text?.body;
+                                                                if (!string.IsNullOrEmpty(bodyText))
                                                                 {
                                                                     msgContent.d.products = null;
                                                                     msgContent.d.type = "TEXT";
-                                                                    await RabbitAccount(msgContent, dt.account, "", "0", 0, false, "", false);
+                                                                    await RabbitAccount(msgContent, account, "", "0", 0, false, "", false);
                                                                     msgContent.d.text = null;
                                                                     msgContent.d.type = typeB;
                                                                 }
@@ -870,32 +837,28 @@ namespace GalbeNex
                                                 else if (typeB == "STICKER")
                                                 {
                                                     step = 12;
-                                                    var nama = msgContent.d.sender;
                                                     var pesan = msgContent.d.stickerPath;
                                                     Log.Information($"From: {getAccountName()} | To: {rcvr_id} | StickerPath: {pesan}");
 
                                                     // Stickers in replies always go out with agent "0",
                                                     // with no pending-record lookup.
-                                                    await RabbitAccount(msgContent, dt.account, "", "0", 0, false, "", false);
+                                                    await RabbitAccount(msgContent, account, "", "0", 0, false, "", false);
                                                 }
                                                 else if (typeB == "ORDER")
                                                 {
-                                                    var sender = msgContent.d.sender;
                                                     Dictionary<string, string> idOrder = new Dictionary<string, string>();
 
                                                     // Only the first order slot is read.
                                                     idOrder["0"] = msgContent?.d?.orders?.Nol?.orderId;
                                                     string[] value_idOrder = idOrder.Values.ToArray();
 
-                                                    Dictionary<string, object> Messaging = new Dictionary<string, object>();
                                                     foreach (var vo in value_idOrder)
                                                     {
                                                         // A missing order id ends the method with nothing
                                                         // sent.
                                                         if (string.IsNullOrEmpty(vo)) return;
 
-                                                        var invoice_Info = await GetInvoiceInfo(vo);
-                                                        var attributes = invoice_Info;
+                                                        var attributes = await GetInvoiceInfo(vo);
 
                                                         List<Dictionary<string, object>> ids = new List<Dictionary<string, object>>();
                                                         var totalQty = 0;
@@ -942,40 +905,40 @@ namespace GalbeNex
                                                                 // The pending record is looked up only after the
                                                                 // invoice is built, so a failed invoice lookup
                                                                 // leaves the record in the list.
-                                                                ListRabbit tdducs = ListPsnRbt.FirstOrDefault(du => du.IdPesan == msgContent.d.createdDate);
-                                                                if (tdducs != null)
+                                                                ListRabbit pending = ListPsnRbt.FirstOrDefault(x => x.IdPesan == msgContent.d.createdDate);
+                                                                if (pending != null)
                                                                 {
                                                                     // This call passes no final argument, unlike the
                                                                     // product sends.
-                                                                    await RabbitAccount(msgContent, dt.account, JsonConvert.SerializeObject(Detail), tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, $"{attributes.Data?.Id}");
+                                                                    await RabbitAccount(msgContent, account, JsonConvert.SerializeObject(Detail), pending.IdAgent, pending.IdPesan, pending.dariCRM, $"{attributes.Data?.Id}");
 
                                                                     // Text that comes with an order is sent after the
                                                                     // order card as a separate TEXT message. orders is
                                                                     // cleared on the shared msgContent first.
-                                                                    string fax = msgContent.d?.text?.body;
-                                                                    if (!string.IsNullOrEmpty(fax))
+                                                                    string bodyText = msgContent.d?.text?.body;
+                                                                    if (!string.IsNullOrEmpty(bodyText))
                                                                     {
                                                                         msgContent.d.orders = null;
                                                                         msgContent.d.type = "TEXT";
-                                                                        await RabbitAccount(msgContent, dt.account, "", tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, "", false);
+                                                                        await RabbitAccount(msgContent, account, "", pending.IdAgent, pending.IdPesan, pending.dariCRM, "", false);
                                                                     }
 
                                                                     // Removed after both sends, so the text follow-up
                                                                     // keeps the matched agent.
-                                                                    ListPsnRbt.Remove(tdducs);
+                                                                    ListPsnRbt.Remove(pending);
                                                                 }
                                                                 else
                                                                 {
                                                                     // Without a pending record, the order card goes out
                                                                     // with agent "0" and id 0.
-                                                                    await RabbitAccount(msgContent, dt.account, JsonConvert.SerializeObject(Detail), "0", 0, false, $"{attributes.Data?.Id}");
+                                                                    await RabbitAccount(msgContent, account, JsonConvert.SerializeObject(Detail), "0", 0, false, $"{attributes.Data?.Id}");
 
-                                                                    string fax = msgContent.d?.text?.body;
-                                                                    if (!string.IsNullOrEmpty(fax))
+                                                                    string bodyText = msgContent.d?.text?.body;
+                                                                    if (!string.IsNullOrEmpty(bodyText))
                                                                     {
                                                                         msgContent.d.orders = null;
                                                                         msgContent.d.type = "TEXT";
-                                                                        await RabbitAccount(msgContent, dt.account, "", "0", 0, false, "", false);
+                                                                        await RabbitAccount(msgContent, account, "", "0", 0, false, "", false);
                                                                     }
                                                                 }
 
@@ -995,7 +958,6 @@ namespace GalbeNex
                                                 if (typeB == "TEXT")
                                                 {
                                                     step = 18;
-                                                    var nama = msgContent.d.sender;
                                                     var pesan = msgContent.d.text.body;
 
                                                     // Only the log is de-duplicated. A repeat of the
@@ -1011,15 +973,15 @@ namespace GalbeNex
                                                     // send that started it and is then removed. A later
                                                     // frame with the same createdDate falls back to
                                                     // agent "0".
-                                                    ListRabbit tdducs = ListPsnRbt.FirstOrDefault(du => du.IdPesan == msgContent.d.createdDate);
-                                                    if (tdducs != null)
+                                                    ListRabbit pending = ListPsnRbt.FirstOrDefault(x => x.IdPesan == msgContent.d.createdDate);
+                                                    if (pending != null)
                                                     {
-                                                        await RabbitAccount(msgContent, dt.account, "", tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, "", false);
-                                                        ListPsnRbt.Remove(tdducs);
+                                                        await RabbitAccount(msgContent, account, "", pending.IdAgent, pending.IdPesan, pending.dariCRM, "", false);
+                                                        ListPsnRbt.Remove(pending);
                                                     }
                                                     else
                                                     {
-                                                        await RabbitAccount(msgContent, dt.account, "", "0", 0, false, "", false);
+                                                        await RabbitAccount(msgContent, account, "", "0", 0, false, "", false);
                                                     }
                                                 }
                                                 else if (typeB == "PRODUCT")
@@ -1041,10 +1003,9 @@ namespace GalbeNex
                                                         foreach (var vo in value_idProduk)
                                                         {
                                                             if (string.IsNullOrEmpty(vo)) return;
-                                                            string[] asw = vo.Split("||");
-                                                            var external_id = asw[0];
-                                                            var external_merchant = asw[1];
-                                                            var namePengirimProduct = msgContent.d.sender;
+                                                            string[] refParts = vo.Split("||");
+                                                            var external_id = refParts[0];
+                                                            var external_merchant = refParts[1];
 
                                                             var product_Information = await GetProductInfo(external_id, external_merchant);
                                                             if (product_Information != null)
@@ -1066,37 +1027,37 @@ namespace GalbeNex
 
                                                             // Checked on each pass. Only the first product in a
                                                             // message can claim the pending record.
-                                                            ListRabbit tdducs = ListPsnRbt.FirstOrDefault(du => du.IdPesan == msgContent.d.createdDate);
-                                                            if (tdducs != null)
+                                                            ListRabbit pending = ListPsnRbt.FirstOrDefault(x => x.IdPesan == msgContent.d.createdDate);
+                                                            if (pending != null)
                                                             {
-                                                                await RabbitAccount(msgContent, dt.account, JsonConvert.SerializeObject(produk_), tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, $"{external_id}_{external_merchant}", false); ;
+                                                                await RabbitAccount(msgContent, account, JsonConvert.SerializeObject(produk_), pending.IdAgent, pending.IdPesan, pending.dariCRM, $"{external_id}_{external_merchant}", false);
 
                                                                 // Body text is sent once, as a follow-up TEXT message
                                                                 // after the card; later cards keep their type.
-                                                                string fax = msgContent.d?.text?.body;
-                                                                if (!string.IsNullOrEmpty(fax))
+                                                                string bodyText = msgContent.d?.text?.body;
+                                                                if (!string.IsNullOrEmpty(bodyText))
                                                                 {
                                                                     msgContent.d.products = null;
                                                                     msgContent.d.type = "TEXT";
-                                                                    await RabbitAccount(msgContent, dt.account, "", tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, "", false);
+                                                                    await RabbitAccount(msgContent, account, "", pending.IdAgent, pending.IdPesan, pending.dariCRM, "", false);
                                                                     msgContent.d.text = null;
                                                                     msgContent.d.type = typeB;
                                                                 }
 
-                                                                ListPsnRbt.Remove(tdducs);
+                                                                ListPsnRbt.Remove(pending);
                                                             }
                                                             else
                                                             {
                                                                 // The fallback sends the card with agent "0". Any
                                                                 // text is sent after it the same way.
-                                                                await RabbitAccount(msgContent, dt.account, JsonConvert.SerializeObject(produk_), "0", 0, false, $"{external_id}_{external_merchant}", false);
+                                                                await RabbitAccount(msgContent, account, JsonConvert.SerializeObject(produk_), "0", 0, false, $"{external_id}_{external_merchant}", false);
 
-                                                                string fax = msgContent.d?.text?.body;
-                                                                if (!string.IsNullOrEmpty(fax))
+                                                                string bodyText = msgContent.d?.text?.body;
+                                                                if (!string.IsNullOrEmpty(bodyText))
                                                                 {
                                                                     msgContent.d.products = null;
                                                                     msgContent.d.type = "TEXT";
-                                                                    await RabbitAccount(msgContent, dt.account, "", "0", 0, false, "", false);
+                                                                    await RabbitAccount(msgContent, account, "", "0", 0, false, "", false);
                                                                     msgContent.d.text = null;
                                                                     msgContent.d.type = typeB;
                                                                 }
@@ -1107,41 +1068,37 @@ namespace GalbeNex
                                                 else if (typeB == "STICKER")
                                                 {
                                                     step = 20;
-                                                    var nama = msgContent.d.sender;
                                                     var pesan = msgContent.d.stickerPath;
                                                     Log.Information($"From: {getAccountName()} | To: {rcvr_id} | StickerPath: {pesan}");
 
                                                     // Unlike stickers in replies, plain-text stickers do
                                                     // look for a pending agent record.
-                                                    ListRabbit tdducs = ListPsnRbt.FirstOrDefault(du => du.IdPesan == msgContent.d.createdDate);
-                                                    if (tdducs != null)
+                                                    ListRabbit pending = ListPsnRbt.FirstOrDefault(x => x.IdPesan == msgContent.d.createdDate);
+                                                    if (pending != null)
                                                     {
-                                                        await RabbitAccount(msgContent, dt.account, "", tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, "", false);
-                                                        ListPsnRbt.Remove(tdducs);
+                                                        await RabbitAccount(msgContent, account, "", pending.IdAgent, pending.IdPesan, pending.dariCRM, "", false);
+                                                        ListPsnRbt.Remove(pending);
                                                     }
                                                     else
                                                     {
-                                                        await RabbitAccount(msgContent, dt.account, "", "0", 0, false, "", false);
+                                                        await RabbitAccount(msgContent, account, "", "0", 0, false, "", false);
                                                     }
                                                 }
                                                 else if (typeB == "ORDER")
                                                 {
-                                                    var sender = msgContent.d.sender;
                                                     Dictionary<string, string> idOrder = new Dictionary<string, string>();
 
                                                     // Only the first order slot is read.
                                                     idOrder["0"] = msgContent?.d?.orders?.Nol?.orderId;
                                                     string[] value_idOrder = idOrder.Values.ToArray();
 
-                                                    Dictionary<string, object> Messaging = new Dictionary<string, object>();
                                                     foreach (var vo in value_idOrder)
                                                     {
                                                         // A missing order id ends the method with nothing
                                                         // sent.
                                                         if (string.IsNullOrEmpty(vo)) return;
 
-                                                        var invoice_Info = await GetInvoiceInfo(vo);
-                                                        var attributes = invoice_Info;
+                                                        var attributes = await GetInvoiceInfo(vo);
 
                                                         List<Dictionary<string, object>> ids = new List<Dictionary<string, object>>();
                                                         var totalQty = 0;
@@ -1190,36 +1147,36 @@ namespace GalbeNex
                                                                 // Matched only after the invoice card is built. A
                                                                 // failed invoice lookup leaves the pending record in
                                                                 // place.
-                                                                ListRabbit tdducs = ListPsnRbt.FirstOrDefault(du => du.IdPesan == msgContent.d.createdDate);
-                                                                if (tdducs != null)
+                                                                ListRabbit pending = ListPsnRbt.FirstOrDefault(x => x.IdPesan == msgContent.d.createdDate);
+                                                                if (pending != null)
                                                                 {
-                                                                    await RabbitAccount(msgContent, dt.account, JsonConvert.SerializeObject(Detail), tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, $"{attributes.Data?.Id}");
+                                                                    await RabbitAccount(msgContent, account, JsonConvert.SerializeObject(Detail), pending.IdAgent, pending.IdPesan, pending.dariCRM, $"{attributes.Data?.Id}");
 
                                                                     // Text that comes with the order follows as its own
                                                                     // TEXT message, with orders cleared on the shared
                                                                     // msgContent.
-                                                                    string fax = msgContent.d?.text?.body;
-                                                                    if (!string.IsNullOrEmpty(fax))
+                                                                    string bodyText = msgContent.d?.text?.body;
+                                                                    if (!string.IsNullOrEmpty(bodyText))
                                                                     {
                                                                         msgContent.d.orders = null;
                                                                         msgContent.d.type = "TEXT";
-                                                                        await RabbitAccount(msgContent, dt.account, "", tdducs.IdAgent, tdducs.IdPesan, tdducs.dariCRM, "", false);
+                                                                        await RabbitAccount(msgContent, account, "", pending.IdAgent, pending.IdPesan, pending.dariCRM, "", false);
                                                                     }
 
-                                                                    ListPsnRbt.Remove(tdducs);
+                                                                    ListPsnRbt.Remove(pending);
                                                                 }
                                                                 else
                                                                 {
                                                                     // Without a pending record, the card and any
                                                                     // follow-up text both go out with agent "0".
-                                                                    await RabbitAccount(msgContent, dt.account, JsonConvert.SerializeObject(Detail), "0", 0, false, $"{attributes.Data?.Id}");
+                                                                    await RabbitAccount(msgContent, account, JsonConvert.SerializeObject(Detail), "0", 0, false, $"{attributes.Data?.Id}");
 
-                                                                    string fax = msgContent.d?.text?.body;
-                                                                    if (!string.IsNullOrEmpty(fax))
+                                                                    string bodyText = msgContent.d?.text?.body;
+                                                                    if (!string.IsNullOrEmpty(bodyText))
                                                                     {
                                                                         msgContent.d.orders = null;
                                                                         msgContent.d.type = "TEXT";
-                                                                        await RabbitAccount(msgContent, dt.account, "", "0", 0, false, "", false);
+                                                                        await RabbitAccount(msgContent, account, "", "0", 0, false, "", false);
                                                                     }
                                                                 }
 
