@@ -22,11 +22,8 @@ namespace GalbeNex
             // step records the last checkpoint reached, so the error log shows how far processing
             // got. Failures in the Botpress branch report step 7.
             int step = 0;
-			RabbitMsg xmsg = null;
 			try
 			{
-				step = 2;
-				xmsg = msg;
 				step = 3;
 				var data = msg.Data;
 				var campaignResult = msg.Detail;
@@ -54,7 +51,7 @@ namespace GalbeNex
 						       Caption = ""
 						});
 
-						captions.Add((att.OriginalName == null && att.OriginalName != "" ? "[-|<=blibli=>|-]" : "[-|<=blibli=>|-]" ));
+						captions.Add("[-|<=blibli=>|-]");
 					}
                 }
 
