@@ -167,7 +167,7 @@ namespace GalbeNex
                     Cmd = "Contact", Source = "Success", SenderId = ids[1], SenderName = d.sender, ToId = ids[0],
                     ToName = getAccountName(), Data = Data, Detail = Detail, Contact = new CampaignContact { Name = d.sender, ExtId = ids[1] }
                 });
-                if (d.image == null && d.type == "TEXT" && Bot2 != null) await Inbox.ReceiveMessage(ids[1], d.text.body);
+                if (d.image == null && d.type == "TEXT" && InboxBot != null) await Inbox.ReceiveMessage(ids[1], d.text.body);
             }
             catch (Exception e)
             {

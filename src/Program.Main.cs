@@ -178,7 +178,7 @@ namespace GalbeNex
         static void StopReconnectWebsocketClient()
         {
             IsRunningReconnect = false;
-            cancellationTokenSourceReconnnect.Cancel();
+            cancellationTokenSourceReconnect.Cancel();
         }
 
         /// <summary>

@@ -54,7 +54,6 @@ namespace GalbeNex
                 // A repeated Start begins the new socket with no first-message ids and no ping.
                 if (restart)
                 {
-                    client?.Dispose();
                     AkunIdPesanPertama = null;
                     KontakIdPesanPertama = null;
                     StopSendingPing();
@@ -104,7 +103,7 @@ namespace GalbeNex
                 if (Account.BotActive == 1)
                 {
                     // init bot
-                    if (Bot2 == null)
+                    if (InboxBot == null)
                     {
                         Log.Debug("Init bot...");
                         Bot = new Chatbot(
@@ -120,8 +119,8 @@ namespace GalbeNex
                         // An init error is only logged. The bot is still assigned and wired into
                         // the inbox.
                         RsApi<object> resBotInit = await Bot.BotInit();
-                        Bot2 = Bot;
-                        Inbox.botProcess = Bot2.BotProcess;
+                        InboxBot = Bot;
+                        Inbox.botProcess = InboxBot.BotProcess;
                         if (resBotInit.IsError) Log.Error(resBotInit.ErrMsg);
                         else Log.Debug(resBotInit.Output);
                     }
@@ -187,7 +186,7 @@ namespace GalbeNex
                         IsExpired = false;
                         Log.Information("\x1B[92mConnected to Socket \x1B[97m");
 
-                        // Logged:
+                        // Login keeps pinging until the socket drops, so it runs on its own.
                         await Task.Run(() => { _ = Login(client); });
                         await GetAccountInfo();
                     }
@@ -246,8 +245,8 @@ namespace GalbeNex
                             {
                                 IsConnected = false;
                                 StopReconnectWebsocketClient();
-                                cancellationTokenSourceReconnnect = new CancellationTokenSource();
-                                ReconnectWebsocketClient(cancellationTokenSourceReconnnect.Token);
+                                cancellationTokenSourceReconnect = new CancellationTokenSource();
+                                ReconnectWebsocketClient(cancellationTokenSourceReconnect.Token);
                             }
                         }
                     }
@@ -286,8 +285,8 @@ namespace GalbeNex
                         IsConnected = false;
                         Log.Error("Cant Start Websocket {0}", ex.Message);
                         StopReconnectWebsocketClient();
-                        cancellationTokenSourceReconnnect = new CancellationTokenSource();
-                        ReconnectWebsocketClient(cancellationTokenSourceReconnnect.Token);
+                        cancellationTokenSourceReconnect = new CancellationTokenSource();
+                        ReconnectWebsocketClient(cancellationTokenSourceReconnect.Token);
                     }
                 }
                 #endregion
@@ -330,8 +329,8 @@ namespace GalbeNex
                         account.Channel!
                     );
                     var resBotInit = await Bot.BotInit();
-                    Bot2 = Bot;
-                    Inbox!.botProcess = Bot2.BotProcess;
+                    InboxBot = Bot;
+                    Inbox!.botProcess = InboxBot.BotProcess;
                     if (resBotInit.IsError) Log.Error("{0}", resBotInit.ErrMsg);
                     else Log.Debug("{0}", resBotInit.Output);
                 }
@@ -339,7 +338,7 @@ namespace GalbeNex
                 {
                     // Deactivation clears both bot references.
                     Bot = null;
-                    Bot2 = null;
+                    InboxBot = null;
                     Log.Debug("Successfully deactivated bot");
                 }
                 #endregion

@@ -21,7 +21,7 @@ namespace GalbeNex
         public static AxInbox Inbox = null;
         public static BlibliOutbox Outbox = null;
         public static Chatbot Bot = null;
-        public static Chatbot Bot2 = null;
+        public static Chatbot InboxBot = null;
         public static DateTime lastEmail = DateTime.Now;
         public static int emailCount = 0;
         public static ChatSessions Session = new ChatSessions();
@@ -39,7 +39,7 @@ namespace GalbeNex
         static int CountReconnected = 0;
         static bool IsRunningReconnect = false;
         static bool IsConnected = true;
-        static CancellationTokenSource cancellationTokenSourceReconnnect = new CancellationTokenSource();
+        static CancellationTokenSource cancellationTokenSourceReconnect = new CancellationTokenSource();
         static CancellationTokenSource cancellationTokenPing = new CancellationTokenSource();
         static long? LastLogSend = 0;
 
@@ -101,7 +101,7 @@ namespace GalbeNex
                     // the chat id instead.
                     Detail.Subject = fromSeller ? "https://seller.blibli.com/module/seller-chat/static/img/male-icon-min.2510465d.svg" : message.d.chatId;
 
-                    string? type = message?.d?.type;
+                    string type = message?.d?.type;
                     // An image takes precedence over type, so a message that has an image is
                     // always sent as BodyType 3 whatever its type says.
                     if (message?.d?.image != null)
